@@ -3,7 +3,7 @@ using UnityEngine;
 using MJGameFramework.Core;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using  MJGameFrameworkHelper;
+using  MJGameFrameworkHelper.Core;
 using System;
 
 namespace MJGameFrameworkHelper.AssetHelper
@@ -77,7 +77,7 @@ namespace MJGameFrameworkHelper.AssetHelper
         /// <returns></returns>
         public System.Collections.IEnumerator CheckPreload()
         {
-            MJGFHelper.DebugLog(tag, "CheckPreload 检查指定列表 更新");
+            GameDef.DebugLog(tag, "CheckPreload 检查指定列表 更新");
             // The two lists are cleared together to keep their indices aligned.
             needDownLoadKeyList.Clear();
             downLoadSizeList.Clear();
@@ -86,7 +86,7 @@ namespace MJGameFrameworkHelper.AssetHelper
                 // Keys reporting size 0 are already cached and are left out of the download list.
                 var size = Addressables.GetDownloadSizeAsync(downLoadKeyList[i]);
                 yield return size;
-                MJGFHelper.DebugLog(tag, downLoadKeyList[i] + " 获取下载内容大小：" + size.Result);
+                GameDef.DebugLog(tag, downLoadKeyList[i] + " 获取下载内容大小：" + size.Result);
                 downLoadTotalSize += size.Result;
                 if (size.Result > 0)
                 {
@@ -98,7 +98,7 @@ namespace MJGameFrameworkHelper.AssetHelper
 
             if (needDownLoadKeyList.Count == 0)
             {
-                MJGFHelper.DebugLog(tag, "指定列表 无更新");
+                GameDef.DebugLog(tag, "指定列表 无更新");
                 yield break;
             }
 
@@ -108,7 +108,7 @@ namespace MJGameFrameworkHelper.AssetHelper
             yield return sizeAll;
             if (sizeAll.Result > 0)
             {
-                MJGFHelper.DebugLog(tag, "获取指定列表 下载内容总大小：" + sizeAll.Result);
+                GameDef.DebugLog(tag, "获取指定列表 下载内容总大小：" + sizeAll.Result);
             }
 
             downLoadTotalSize = sizeAll.Result;
@@ -116,7 +116,7 @@ namespace MJGameFrameworkHelper.AssetHelper
 
             if (downLoadTotalSize <= 0)
             {
-                MJGFHelper.DebugLog(tag, "指定列表 无更新");
+                GameDef.DebugLog(tag, "指定列表 无更新");
                 yield break;
             }
 
@@ -131,14 +131,14 @@ namespace MJGameFrameworkHelper.AssetHelper
                     // This counts keys attempted, not only successes. curDownLoadSize grows only
                     // on success, so the reported rate can stay below 1 after failures.
                     downLoadCompleteCount = i + 1;
-                    MJGFHelper.DebugLog(tag, "指定列表 " + needDownLoadKeyList[i] + " 下载失败");
+                    GameDef.DebugLog(tag, "指定列表 " + needDownLoadKeyList[i] + " 下载失败");
                     failDownLoadKeyList.Add(needDownLoadKeyList[i]);
                 }
                 else
                 {
                     downLoadCompleteCount = i + 1;
                     curDownLoadSize += downLoadSizeList[i];
-                    MJGFHelper.DebugLog(tag, "指定列表 " + needDownLoadKeyList[i] + " 下载完成");
+                    GameDef.DebugLog(tag, "指定列表 " + needDownLoadKeyList[i] + " 下载完成");
                 }
 
                 isDownLoading = false;
@@ -146,7 +146,7 @@ namespace MJGameFrameworkHelper.AssetHelper
                 Addressables.Release(downloadDependencies);
             }
             isDownLoading = false;
-            MJGFHelper.DebugLog(tag, "指定列表 执行完成");
+            GameDef.DebugLog(tag, "指定列表 执行完成");
             // The callback fires only when there is something to download. The early yield break
             // exits above skip it.
             FinishCallback?.Invoke(needDownLoadKeyList, failDownLoadKeyList);
@@ -165,7 +165,7 @@ namespace MJGameFrameworkHelper.AssetHelper
             // Example: 300 bytes done plus half of a 200-byte key, out of a 1000-byte total, gives
             // 0.4.
             var rate = (curDownLoadSize + percent) / downLoadTotalSize;
-            MJGFHelper.DebugLog(tag, string.Format("共 {0} 个文件，下载到第 {1} 个文件", needDownLoadKeyList.Count, downLoadCompleteCount + 1));
+            GameDef.DebugLog(tag, string.Format("共 {0} 个文件，下载到第 {1} 个文件", needDownLoadKeyList.Count, downLoadCompleteCount + 1));
             if (rate < 1)
             {
                 return;
@@ -196,7 +196,7 @@ namespace MJGameFrameworkHelper.AssetHelper
                 var sizeHandle = Addressables.GetDownloadSizeAsync(key);
                 sizeHandle.Completed += (AsyncOperationHandle<long> result) =>
                 {
-                    MJGFHelper.DebugLog(tag,  string.Format("CheckAssets {0} {1} {2}", result.Status, key, result.Result));
+                    GameDef.DebugLog(tag,  string.Format("CheckAssets {0} {1} {2}", result.Status, key, result.Result));
                     if ( result.Status == AsyncOperationStatus.Succeeded)
                     {
                         tmpDownLoadTotalSize = result.Result;
@@ -231,12 +231,12 @@ namespace MJGameFrameworkHelper.AssetHelper
                 {
                     if (tmpDownloadDependenciesHandle.Status == AsyncOperationStatus.Failed)
                     {
-                        MJGFHelper.DebugLog(tag, "UpdateAssets " + key + " 下载失败");
+                        GameDef.DebugLog(tag, "UpdateAssets " + key + " 下载失败");
                         callBack?.Invoke(key,false);
                     }
                     else
                     {
-                        MJGFHelper.DebugLog(tag, "UpdateAssets " + key + " 下载完成");
+                        GameDef.DebugLog(tag, "UpdateAssets " + key + " 下载完成");
                         callBack?.Invoke(key, true);
                     }
 

@@ -158,16 +158,20 @@ namespace MJGameFrameworkHelper.AssetHelper
         private T LoadObjectByAssetDatabase<T>(string fileName, string bundleName, string objectName, bool ifCache = false, string suffix = ".prefab",bool ifUseBundleName=false) where T : UnityEngine.Object
         {
             // The bundle name becomes a path folder only when ifUseBundleName is set.
+            string dir;
             if (ifUseBundleName)
             {
-                string dir = _AssetDatabaseRootPath + "/" + fileName + "/" + bundleName + "/" + objectName + suffix;
+                dir = _AssetDatabaseRootPath + "/" + fileName + "/" + bundleName + "/" + objectName + suffix;
             }
             else
             {
-                string dir = _AssetDatabaseRootPath + "/" + fileName + "/" + objectName + suffix;
+                dir = _AssetDatabaseRootPath + "/" + fileName + "/" + objectName + suffix;
             }
-            // This method always returns null in its current form.
+#if UNITY_EDITOR
+            return UnityEditor.AssetDatabase.LoadAssetAtPath<T>(dir);
+#else
             return null;
+#endif
 
         }
         #endregion
@@ -178,8 +182,11 @@ namespace MJGameFrameworkHelper.AssetHelper
         private Sprite LoadSpriteFromSpriteAtlasByAssetDatabase(string fileName, string bundleName, string spriteAtlasName, string objectName, bool ifCache = false)
         {
             string dir = _AssetDatabaseRootPath + "/" + fileName + "/" + spriteAtlasName + ".spriteatlas";
-            // This method always returns null.
+#if UNITY_EDITOR
+            return UnityEditor.AssetDatabase.LoadAssetAtPath<SpriteAtlas>(dir).GetSprite(objectName);
+#else
             return null;
+#endif
         }
         #endregion
 
@@ -241,6 +248,15 @@ namespace MJGameFrameworkHelper.AssetHelper
             {
                 dir = _AssetDatabaseRootPath + "/" + fileName + "/" + bundleName + "/" + subAssetsName + ".png";
             }
+#if UNITY_EDITOR
+            foreach (UnityEngine.Object asset in UnityEditor.AssetDatabase.LoadAllAssetsAtPath(dir))
+            {
+                if (asset is Sprite && asset.name == objectName)
+                {
+                    return asset as T;
+                }
+            }
+#endif
             return null;
         }
 

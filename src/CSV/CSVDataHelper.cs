@@ -6,7 +6,6 @@ using MJGameFrameworkHelper.AssetHelper;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.ResourceManagement.ResourceProviders;
 
 namespace MJGameFrameworkHelper.CSV
 {

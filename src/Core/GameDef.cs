@@ -82,8 +82,6 @@ namespace MJGameFrameworkHelper.Core
             // Using the example above, 1370.25 / 1125 ≈ 1.218. A value above 1 means the screen is
             // wider than the design.
             ScreenScale = this.VisibleWidth / this.ResolutionWidth;
-            // CheckScreenType only sets flags. It never clears IsFullScreen or DeviceScreen, so a
-            // previously set type persists.
             CheckScreenType(); Vector2 screenSize = new Vector2(Screen.width, Screen.height);
             Vector2 v2 = new Vector2(ResolutionWidth, ResolutionHeight);
 
@@ -106,6 +104,8 @@ namespace MJGameFrameworkHelper.Core
         /// </summary>
         public void CheckScreenType()
         {
+            this.IsFullScreen = false;
+            this.DeviceScreen = ScreenType.Normal;
             float sreenradio = Screen.height * 1.0f / Screen.width;
             // A height/width ratio of 1.9 or more counts as a full screen, for example 2436/1125 ≈
             // 2.17. The method returns early, so PAD is never checked.

@@ -1,17 +1,14 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 using System.IO;
 using System;
 using MJGameFramework.Core;
 using MJGameFramework.CSV;
 using MJGameFramework.Download;
-using MJGameFramework.Tool;
 using MJGameFrameworkHelper.Core;
 using MJGameFrameworkHelper.SDK;
 using MJGameFrameworkHelper.Tool;
-using MJGameFramework.Compress;
 
 
 namespace MJGameFrameworkHelper.Download
@@ -26,7 +23,7 @@ namespace MJGameFrameworkHelper.Download
         /// <summary>
         /// 清单地址
         /// </summary>
-        string GroupConfigUrl = "https://cdn.example/config_dev/game/Platform/ResDownloadManager/GroupConfig.csv";
+        public string GroupConfigUrl = "https://cdn.example/config_dev/game/Platform/ResDownloadManager/GroupConfig.csv";
         Queue configQueue = new Queue();
         Queue assetQueue = new Queue();
         /// <summary>

@@ -4,9 +4,7 @@ using System.IO;
 using System.Reflection;
 using MJGameFramework.CSV;
 using MJGameFramework.Core;
-using MJGameFramework.Debugger;
-using MJGameFramework.ResourceLoaderManager;
-using MJGameFramework.Settings;
+using MJGameFrameworkHelper.Core;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using Extensions = MJGameFramework.Core.Extensions;
@@ -81,7 +79,7 @@ namespace MJGameFrameworkHelper.HotUpdate
                 {
                     var dllBytes = File.ReadAllBytes(keyValuePair.Value.Path);
                     keyValuePair.Value.HotUpdateAssembly = Assembly.Load(dllBytes);
-                    MJGFHelper.DebugLog(TAG, keyValuePair.Value.HotUpdateAssembly.FullName);
+                    GameDef.DebugLog(TAG, keyValuePair.Value.HotUpdateAssembly.FullName);
                 }
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using DG.Tweening;
-using MJGameFramework.Debugger;
 using MJGameFramework.Json;
 using UnityEngine;
 using Application = UnityEngine.Application;

@@ -6,6 +6,7 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using MJGameFramework.Core;
 using MJGameFrameworkHelper.AssetHelper;
+using DG.Tweening;
 
 namespace MJGameFrameworkHelper.Tool
 {
@@ -349,8 +350,8 @@ namespace MJGameFrameworkHelper.Tool
         /// <param name="t"></param>
         public void SetBgmVolumeByTime(float v, float t)
         {
-            // Only the stored value changes; the music source volume and the time t are not used.
             BgVolume = v;
+            _bgAudio.DOFade(v, t);
         }
 
         /// <summary>

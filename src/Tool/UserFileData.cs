@@ -1,6 +1,5 @@
 using System.IO;
 using MJGameFramework.Core;
-using MJGameFramework.Debugger;
 using MJGameFrameworkHelper.MMKV;
 using MJGameFrameworkHelper.SDK;
 

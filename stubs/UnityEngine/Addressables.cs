@@ -1,0 +1,183 @@
+// Stand-in for Unity's Addressables (UnityEngine.AddressableAssets,
+// UnityEngine.ResourceManagement.AsyncOperations), plain, on folders of this machine: the content is
+// a folder the host sets; a key names a file there (by its name without extension) or a folder (a
+// label: every file in it); the local cache is a folder under persistentDataPath. Every operation
+// is finished when it is returned.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using UnityEngine.ResourceManagement.AsyncOperations;
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus
+    {
+        None,
+        Succeeded,
+        Failed
+    }
+
+    public struct DownloadStatus
+    {
+        public float Percent { get; internal set; }
+    }
+
+    internal sealed class Operation
+    {
+        internal AsyncOperationStatus status;
+        internal object result;
+        internal bool valid = true;
+    }
+
+    public struct AsyncOperationHandle : IEnumerator
+    {
+        internal readonly Operation op;
+
+        internal AsyncOperationHandle(Operation op)
+        {
+            this.op = op;
+        }
+
+        public AsyncOperationStatus Status => op.status;
+        public object Result => op.result;
+        public bool IsDone => op.status != AsyncOperationStatus.None;
+        public bool IsValid() => op != null && op.valid;
+        public DownloadStatus GetDownloadStatus() => new DownloadStatus { Percent = IsDone ? 1f : 0f };
+        public Task<object> Task => System.Threading.Tasks.Task.FromResult(op.result);
+
+        /// <summary>The operation is finished already, so the handler is called at once.</summary>
+        public event Action<AsyncOperationHandle> Completed
+        {
+            add { value(this); }
+            remove { }
+        }
+
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+    }
+
+    public struct AsyncOperationHandle<T> : IEnumerator
+    {
+        internal readonly Operation op;
+
+        internal AsyncOperationHandle(Operation op)
+        {
+            this.op = op;
+        }
+
+        public AsyncOperationStatus Status => op.status;
+        public T Result => op.result is T result ? result : default;
+        public bool IsDone => op.status != AsyncOperationStatus.None;
+        public bool IsValid() => op != null && op.valid;
+        public Task<T> Task => System.Threading.Tasks.Task.FromResult(Result);
+
+        public event Action<AsyncOperationHandle<T>> Completed
+        {
+            add { value(this); }
+            remove { }
+        }
+
+        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<T> handle) => new AsyncOperationHandle(handle.op);
+
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+    }
+}
+
+namespace UnityEngine.AddressableAssets
+{
+    public static class Addressables
+    {
+        /// <summary>The folder that holds the content (host setting).</summary>
+        public static string ContentPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "AddressableContent");
+
+        private static string CachePath => Path.Combine(Application.persistentDataPath, "AddressablesCache");
+
+        /// <summary>Bytes of the key's files not yet in the cache; Failed, with 0, for a key that names nothing.</summary>
+        public static AsyncOperationHandle<long> GetDownloadSizeAsync(string key)
+        {
+            return GetDownloadSizeAsync(new[] { key });
+        }
+
+        public static AsyncOperationHandle<long> GetDownloadSizeAsync(IEnumerable<string> keys)
+        {
+            HashSet<string> files = Resolve(keys);
+            long size = 0;
+            foreach (string file in files ?? new HashSet<string>())
+                if (!File.Exists(CacheFile(file)))
+                    size += new FileInfo(file).Length;
+            return new AsyncOperationHandle<long>(Done(files != null, size));
+        }
+
+        /// <summary>Copies the key's files into the cache.</summary>
+        public static AsyncOperationHandle DownloadDependenciesAsync(string key)
+        {
+            HashSet<string> files = Resolve(new[] { key });
+            foreach (string file in files ?? new HashSet<string>())
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(CacheFile(file)));
+                File.Copy(file, CacheFile(file), true);
+            }
+            return new AsyncOperationHandle(Done(files != null, null));
+        }
+
+        public static AsyncOperationHandle<T> LoadAssetAsync<T>(string key) where T : Object
+        {
+            string file = FindFile(key);
+            T asset = file == null ? null : AssetFileReader.Create(file, File.ReadAllBytes(file)) as T;
+            return new AsyncOperationHandle<T>(Done(asset != null, asset));
+        }
+
+        public static void Release(AsyncOperationHandle handle)
+        {
+            handle.op.valid = false;
+        }
+
+        public static void ReleaseInstance(AsyncOperationHandle handle)
+        {
+            handle.op.valid = false;
+        }
+
+        private static Operation Done(bool succeeded, object result)
+        {
+            return new Operation { status = succeeded ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed, result = result };
+        }
+
+        private static string CacheFile(string file)
+        {
+            return Path.Combine(CachePath, Path.GetRelativePath(ContentPath, file));
+        }
+
+        /// <summary>The files that the keys name, each once; null when a key names nothing.</summary>
+        private static HashSet<string> Resolve(IEnumerable<string> keys)
+        {
+            HashSet<string> files = new HashSet<string>();
+            foreach (string key in keys)
+            {
+                string folder = Path.Combine(ContentPath, key);
+                string file = FindFile(key);
+                if (file != null)
+                    files.Add(file);
+                else if (!string.IsNullOrEmpty(key) && Directory.Exists(folder))
+                    files.UnionWith(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
+                else
+                    return null;
+            }
+            return files;
+        }
+
+        private static string FindFile(string key)
+        {
+            if (string.IsNullOrEmpty(key) || !Directory.Exists(ContentPath))
+                return null;
+            foreach (string file in Directory.GetFiles(ContentPath, "*", SearchOption.AllDirectories))
+                if (Path.GetFileNameWithoutExtension(file) == key)
+                    return file;
+            return null;
+        }
+    }
+}
