@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using MJGameFrameworkHelper.AssetHelper;
 using MJGameFrameworkHelper.Download;
+using MJGameFrameworkHelper.Tool;
 using UnityEngine;
 using Xunit;
 
@@ -81,6 +83,12 @@ namespace MJGameFrameworkHelper.Tests
                     using (Stream s = zip.CreateEntry(asset.name).Open())
                         s.Write(asset.bytes);
             return path;
+        }
+
+        /// <summary>The effects that AudioHelper keeps playing.</summary>
+        protected static List<AudioSource> Effects(AudioHelper audio)
+        {
+            return (List<AudioSource>)typeof(AudioHelper).GetField("_effectAudio", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(audio);
         }
 
         protected static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);

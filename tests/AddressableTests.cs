@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.IO;
+using MJGameFrameworkHelper.AssetHelper;
+using MJGameFrameworkHelper.CSV;
+using MJGameFrameworkHelper.Tool;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+
+namespace MJGameFrameworkHelper.Tests
+{
+    public class AddressableTests : HostTest
+    {
+        private readonly string content;
+        private readonly string cache;
+
+        public AddressableTests()
+        {
+            content = Addressables.ContentPath = Path.Combine(Root, "content");
+            cache = Path.Combine(Application.persistentDataPath, "AddressablesCache");
+            WriteFile(Path.Combine(content, "hero.csv"), "ID,Name\n1,Ann\n");
+            WriteFile(Path.Combine(content, "ui", "a.png"), "a");
+            WriteFile(Path.Combine(content, "ui", "b.png"), "b");
+            File.WriteAllBytes(Path.Combine(content, "theme.wav"), Wav(0.5f));
+            File.WriteAllBytes(Path.Combine(content, "hit.wav"), Wav(0.1f));
+        }
+
+        [Fact]
+        public void PreloadDownloadsTheRegisteredKeysAtStartAndReportsThem()
+        {
+            AddressableManager manager = AddressableManager.GetInstance();
+            List<string> downloaded = null, failed = null;
+            manager.FinishCallback = (done, fail) => { downloaded = new List<string>(done); failed = new List<string>(fail); };
+            manager.AddCheckAssetKeys(new List<string> { "ui", "hero", "nothing" });
+            Frames(1);
+            Assert.Equal(new[] { "ui", "hero" }, downloaded);
+            Assert.Empty(failed);
+            Assert.True(File.Exists(Path.Combine(cache, "ui", "b.png")));
+            Assert.True(File.Exists(Path.Combine(cache, "hero.csv")));
+
+            downloaded = null;
+            manager.StartCoroutine(manager.CheckUpdate());
+            Frames(1);
+            Assert.Null(downloaded);
+        }
+
+        [Fact]
+        public void CheckAssetsSizesAndUpdateAssetsDownloadsGivenKeys()
+        {
+            AddressableManager manager = AddressableManager.GetInstance();
+            Dictionary<string, long> sizes = new Dictionary<string, long>();
+            manager.CheckAssets(new List<string> { "theme", "nothing" }, (key, size) => sizes[key] = size);
+            Assert.Equal(new FileInfo(Path.Combine(content, "theme.wav")).Length, sizes["theme"]);
+            Assert.Equal(0, sizes["nothing"]);
+
+            Dictionary<string, bool> updated = new Dictionary<string, bool>();
+            manager.UpdateAssets(new List<string> { "theme", "nothing" }, (key, ok) => updated[key] = ok);
+            Assert.True(updated["theme"]);
+            Assert.False(updated["nothing"]);
+            Assert.True(File.Exists(Path.Combine(cache, "theme.wav")));
+            manager.CheckAssets(new List<string> { "theme" }, (key, size) => sizes[key] = size);
+            Assert.Equal(0, sizes["theme"]);
+        }
+
+        [Fact]
+        public void CsvTablesLoadFromAddressables()
+        {
+            Assert.Equal("Ann", CSVDataHelper.GetInstance().LoadFromAddressable("hero").Result["1"].GetValue("Name"));
+        }
+
+        [Fact]
+        public void AudioPlaysAndCachesClipsFromAddressables()
+        {
+            AudioHelper audio = AudioHelper.GetInstance();
+            AudioSource music = audio.gameObject.GetComponent<AudioSource>();
+            audio.StartCoroutine(audio.PlayBgmFromAddressable("theme"));
+            audio.StartCoroutine(audio.PlayEffectFromAddressable("hit"));
+            Assert.True(music.isPlaying);
+            Assert.Equal("theme", music.clip.name);
+            Assert.Equal("hit", Assert.Single(Effects(audio)).clip.name);
+
+            File.Delete(Path.Combine(content, "theme.wav"));
+            File.Delete(Path.Combine(content, "hit.wav"));
+            audio.StopBgm();
+            audio.StartCoroutine(audio.PlayBgmFromAddressable("theme"));
+            audio.StartCoroutine(audio.PlayEffectFromAddressable("hit"));
+            Assert.True(music.isPlaying);
+            Assert.Equal(2, Effects(audio).Count);
+
+            audio.StopBgm();
+            audio.StartCoroutine(audio.PlayBgmFromAddressable("nothing"));
+            audio.StartCoroutine(audio.PlayEffectFromAddressable("nothing"));
+            Assert.False(music.isPlaying);
+            Assert.Equal(2, Effects(audio).Count);
+        }
+    }
+}
