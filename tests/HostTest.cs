@@ -35,7 +35,7 @@ namespace MJGameFrameworkHelper.Tests
             Application.logMessageReceivedThreaded += Capture;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Application.logMessageReceivedThreaded -= Capture;
             EngineLoop.Reset();
