@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
+using MJGameFramework.CSV;
 using MJGameFrameworkHelper.AssetHelper;
 using MJGameFrameworkHelper.CSV;
 using MJGameFrameworkHelper.Tool;
@@ -63,9 +65,10 @@ namespace MJGameFrameworkHelper.Tests
         }
 
         [Fact]
-        public void CsvTablesLoadFromAddressables()
+        public async Task CsvTablesLoadFromAddressables()
         {
-            Assert.Equal("Ann", CSVDataHelper.GetInstance().LoadFromAddressable("hero").Result["1"].GetValue("Name"));
+            CSVTable table = await CSVDataHelper.GetInstance().LoadFromAddressable("hero");
+            Assert.Equal("Ann", table["1"].GetValue("Name"));
         }
 
         [Fact]

@@ -1,10 +1,8 @@
 using System.IO;
-using System.Linq;
 using MJGameFramework.CSV;
 using MJGameFrameworkHelper.AssetHelper;
 using MJGameFrameworkHelper.CSV;
 using UnityEngine;
-using UnityEngine.U2D;
 using Xunit;
 
 namespace MJGameFrameworkHelper.Tests

@@ -113,6 +113,7 @@ namespace MJGameFrameworkHelper.Tests
             res.CreateTwinDir("UIRes");
             string use = Path.Combine(Application.persistentDataPath, "Use_UIRes", "logo.txt");
             long seen = 0;
+            res.DownloadAsset("UIRes", "logo", null, null, null);
             Download(res, false, (unit, cur, all) => seen = cur);
             Assert.Equal("logo v1", File.ReadAllText(use));
             Assert.Equal(7, seen);
@@ -134,6 +135,7 @@ namespace MJGameFrameworkHelper.Tests
             Download(res, true);
             Assert.Equal("logo v3", File.ReadAllText(use));
             Assert.Equal(AssetState.CanUse, res.GetAssetState("UIRes")["logo"]);
+            Assert.Equal(3, server.RequestsOf("files/logo.txt"));
 
             List<string> errors = new List<string>();
             res.DownloadAsset("", "logo", (unit, msg) => errors.Add(msg), null, null);

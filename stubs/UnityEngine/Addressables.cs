@@ -41,11 +41,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public AsyncOperationStatus Status => op.status;
-        public object Result => op.result;
         public bool IsDone => op.status != AsyncOperationStatus.None;
         public bool IsValid() => op != null && op.valid;
         public DownloadStatus GetDownloadStatus() => new DownloadStatus { Percent = IsDone ? 1f : 0f };
-        public Task<object> Task => System.Threading.Tasks.Task.FromResult(op.result);
 
         /// <summary>The operation is finished already, so the handler is called at once.</summary>
         public event Action<AsyncOperationHandle> Completed

@@ -70,7 +70,7 @@ namespace UnityEngine
         private static IEnumerable<MonoBehaviour> Live()
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
-                if (!mb.destroyed && mb.enabled)
+                if (!mb.destroyed)
                     yield return mb;
         }
 

@@ -31,11 +31,6 @@ namespace UnityEngine
                     EngineLoop.Removed(mb);
             }
         }
-
-        public override string ToString()
-        {
-            return name;
-        }
     }
 
     public sealed class GameObject : Object
@@ -75,8 +70,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-
-        public Transform transform => gameObject.transform;
     }
 
     public class Transform : Component
@@ -86,7 +79,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
