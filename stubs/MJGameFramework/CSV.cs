@@ -9,21 +9,21 @@ namespace MJGameFramework.CSV
 {
     public class CSVRow
     {
-        private readonly Dictionary<string, string> cells = new Dictionary<string, string>();
+        private readonly List<string> columns;
+        internal readonly List<string> values;
 
         internal CSVRow(List<string> columns, List<string> values)
         {
-            for (int i = 0; i < columns.Count; i++)
-                cells[columns[i]] = i < values.Count ? values[i] : "";
+            this.columns = columns;
+            this.values = values;
         }
 
-        /// <summary>The cell of that column, or null when the table has no such column.</summary>
+        /// <summary>The cell of that column ("" past the row's end), or null when the table has no such column.</summary>
         public string GetValue(string column)
         {
-            return cells.TryGetValue(column, out string value) ? value : null;
+            int i = columns.IndexOf(column);
+            return i < 0 ? null : i < values.Count ? values[i] : "";
         }
-
-        internal IEnumerable<string> Values => cells.Values;
     }
 
     public class CSVTable
@@ -64,7 +64,7 @@ namespace MJGameFramework.CSV
             StringBuilder sb = new StringBuilder();
             AppendLine(sb, columns);
             foreach (CSVRow row in DataObjDic.Values)
-                AppendLine(sb, row.Values);
+                AppendLine(sb, row.values);
             return sb.ToString();
         }
 
