@@ -34,6 +34,9 @@ namespace MJGameFrameworkHelper.Tests
             List<string> downloaded = null, failed = null;
             manager.FinishCallback = (done, fail) => { downloaded = new List<string>(done); failed = new List<string>(fail); };
             manager.AddCheckAssetKeys(new List<string> { "ui", "hero", "nothing" });
+            Frames(2);
+            Assert.Null(downloaded);
+            Assert.Contains(Logs, l => l.EndsWith("共 2 个文件，下载到第 1 个文件"));
             Frames(1);
             Assert.Equal(new[] { "ui", "hero" }, downloaded);
             Assert.Empty(failed);
@@ -42,8 +45,29 @@ namespace MJGameFrameworkHelper.Tests
 
             downloaded = null;
             manager.StartCoroutine(manager.CheckUpdate());
+            Assert.Empty(downloaded);
+            Assert.Empty(failed);
+        }
+
+        [Fact]
+        public void ASecondPassReportsOnlyItsOwnFailures()
+        {
+            AddressableManager manager = AddressableManager.GetInstance();
+            List<string> failed = null;
+            manager.FinishCallback = (done, fail) => failed = new List<string>(fail);
+            manager.AddCheckAssetKeys(new List<string> { "hero" });
             Frames(1);
-            Assert.Null(downloaded);
+            string hero = Path.Combine(content, "hero.csv");
+            File.Move(hero, hero + ".away");
+            Frames(1);
+            Assert.Equal(new[] { "hero" }, failed);
+
+            File.Move(hero + ".away", hero);
+            manager.StartCoroutine(manager.CheckUpdate());
+            Frames(1);
+            Assert.Empty(failed);
+            Assert.True(File.Exists(Path.Combine(cache, "hero.csv")));
+            Assert.DoesNotContain(Logs, l => l.Contains("ArgumentOutOfRangeException"));
         }
 
         [Fact]
@@ -57,6 +81,8 @@ namespace MJGameFrameworkHelper.Tests
 
             Dictionary<string, bool> updated = new Dictionary<string, bool>();
             manager.UpdateAssets(new List<string> { "theme", "nothing" }, (key, ok) => updated[key] = ok);
+            Assert.Empty(updated);
+            Frames(1);
             Assert.True(updated["theme"]);
             Assert.False(updated["nothing"]);
             Assert.True(File.Exists(Path.Combine(cache, "theme.wav")));

@@ -70,6 +70,16 @@ namespace MJGameFrameworkHelper.Tests
             Assert.Equal("v1", assets.LoadObject<TextAsset>("ui", "main", "logo").text);
             assets.DisposeAssetBundle("ui");
             Assert.Equal("v2", assets.LoadObject<TextAsset>("ui", "main", "logo").text);
+
+            loaded = null;
+            assets.LoadAssetBundle("ui", "late", name => loaded = name);
+            Frames(1);
+            Assert.Null(loaded);
+            WriteBundle("ui", "late.ab", ("logo.txt", Text("v3")));
+            assets.LoadAssetBundle("ui", "late", name => loaded = name);
+            Frames(1);
+            Assert.Equal("ui/late.ab", loaded);
+            Assert.Equal("v3", assets.LoadObject<TextAsset>("ui", "late", "logo").text);
         }
 
         [Fact]

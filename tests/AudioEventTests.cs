@@ -30,6 +30,11 @@ namespace MJGameFrameworkHelper.Tests
             AudioSource loop = audio.PlayEffect("music", "sfx", "loop", ".wav", true, true);
             audio.SetEffectVolume(0.2f);
             Assert.Equal(0.2f, again.volume);
+            audio.PauseEff();
+            Frames(10);
+            audio.ResumeEff();
+            Assert.Equal(new[] { hit, again, loop }, Effects(audio));
+            Assert.All(Effects(audio), effect => Assert.True(effect.isPlaying));
             Frames(10);
             Assert.Equal(new[] { loop }, Effects(audio));
             audio.StopEffectAudio(loop);

@@ -48,7 +48,7 @@ namespace MJGameFrameworkHelper.Tests
         [Fact]
         public void TgaEventLogsTheJsonOfItsKeysAndValues()
         {
-            SdkTool4MJ.GetInstance().TGAEvent("evt", new[] { "n", "s", "b", "none" }, new object[] { 1.5f, "x\"y", true, null });
+            SdkTool4MJ.GetInstance().TGAEvent("evt", new[] { "n", "s", "b", "none", null }, new object[] { 1.5f, "x\"y", true, null, null });
             Assert.EndsWith("SdkTool4MJ : {\"n\":1.5,\"s\":\"x\\u0022y\",\"b\":true,\"none\":null}", Logs.Last());
         }
     }

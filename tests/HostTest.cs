@@ -15,7 +15,7 @@ using Xunit;
 
 namespace MJGameFrameworkHelper.Tests
 {
-    /// <summary>Gives each test a fresh engine, its own folders and empty PlayerPrefs.</summary>
+    /// <summary>Gives each test a fresh engine and its own folders, so PlayerPrefs start empty.</summary>
     public abstract class HostTest : IDisposable
     {
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "mjgfh-" + Guid.NewGuid().ToString("N"));
@@ -24,7 +24,6 @@ namespace MJGameFrameworkHelper.Tests
         protected HostTest()
         {
             EngineLoop.Reset();
-            PlayerPrefs.DeleteAll();
             Screen.width = 1080;
             Screen.height = 1920;
             Application.persistentDataPath = Path.Combine(Root, "data");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Threading;
 using MJGameFramework.CSV;
@@ -25,15 +26,21 @@ namespace MJGameFrameworkHelper.Tests
 
         private static string Md5(byte[] bytes) => Convert.ToHexStringLower(MD5.HashData(bytes));
 
-        /// <summary>Serves GroupConfig, TotalConfig, the UIRes and SoundRes tables and the logo, all at that version.</summary>
+        /// <summary>Serves GroupConfig, TotalConfig, the UIRes and SoundRes tables, the logo and a zip, all at that version.</summary>
         private void Publish(int version)
         {
             byte[] logo = server.Files["files/logo.txt"] = Text("logo v" + version);
+            MemoryStream ms = new MemoryStream();
+            using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            using (Stream entry = zip.CreateEntry("a.txt").Open())
+                entry.Write(Text("inside v" + version));
+            byte[] pack = server.Files["files/pack.zip"] = ms.ToArray();
             byte[] ui = server.Files["UIRes.csv"] = Text(
                 "ID,Name,Version,DownUrl,FileRoot,SaveRootPath,SaveFileName,Size,Md5,IsUnzip,UnzipPath,IsDeleAfterUnzip\n" +
                 "int,string,int,string,string,string,string,long,string,int,string,int\n" +
                 $"Version,,{version},{server.Url}FileRoot/,,,,,,,,\n" +
-                $"1,logo,{version},logo.txt,files,UIRes,logo.txt,{logo.Length},{Md5(logo)},0,,0\n");
+                $"1,logo,{version},logo.txt,files,UIRes,logo.txt,{logo.Length},{Md5(logo)},0,,0\n" +
+                $"2,pack,{version},pack.zip,files,UIRes,pack.zip,{pack.Length},{Md5(pack)},1,Unzipped,1\n");
             byte[] sound = server.Files["SoundRes.csv"] = Text($"ID,Name,Version\nVersion,,{version}\n");
             byte[] total = server.Files["TotalConfig.csv"] = Text(
                 "ID,Name,Version,DownUrl,SaveRootPath,SaveFileName,Md5\n" +
@@ -96,11 +103,11 @@ namespace MJGameFrameworkHelper.Tests
             Assert.False(ResDownloadManager.CanDownloadAsset);
         }
 
-        private static void Download(ResDownloadManager res, bool force, DownloadProgressCallBack progress = null)
+        private static void Download(ResDownloadManager res, bool force, DownloadProgressCallBack progress = null, string name = "logo")
         {
             bool done = false;
             string error = null;
-            res.DownloadAsset("UIRes", "logo", (unit, msg) => error = msg, progress, unit => done = true, force);
+            res.DownloadAsset("UIRes", name, (unit, msg) => error = msg, progress, unit => done = true, force);
             FramesUntil(() => done || error != null);
             Assert.Null(error);
         }
@@ -142,6 +149,17 @@ namespace MJGameFrameworkHelper.Tests
             res.DownloadAsset("UIRes", "nothing", (unit, msg) => errors.Add(msg), null, null);
             res.DownloadAsset("NoTable", "logo", (unit, msg) => errors.Add(msg), null, null);
             Assert.Equal(3, errors.Count);
+        }
+
+        [Fact]
+        public void AZipToDeleteAfterUnzipIsUnzippedAndEndsInUse()
+        {
+            Publish(1);
+            ResDownloadManager res = StartChain();
+            res.CreateTwinDir("UIRes");
+            Download(res, false, null, "pack");
+            Assert.Equal("inside v1", File.ReadAllText(Path.Combine(Application.persistentDataPath, "Unzipped", "a.txt")));
+            Assert.Equal(AssetState.CanUse, res.GetAssetState("UIRes")["pack"]);
         }
 
         [Fact]

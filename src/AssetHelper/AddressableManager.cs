@@ -81,6 +81,9 @@ namespace MJGameFrameworkHelper.AssetHelper
             // The two lists are cleared together to keep their indices aligned.
             needDownLoadKeyList.Clear();
             downLoadSizeList.Clear();
+            failDownLoadKeyList.Clear();
+            downLoadCompleteCount = 0;
+            curDownLoadSize = 0;
             for (int i = 0; i < downLoadKeyList.Count; i++)
             {
                 // Keys reporting size 0 are already cached and are left out of the download list.
@@ -99,6 +102,7 @@ namespace MJGameFrameworkHelper.AssetHelper
             if (needDownLoadKeyList.Count == 0)
             {
                 GameDef.DebugLog(tag, "指定列表 无更新");
+                FinishCallback?.Invoke(needDownLoadKeyList, failDownLoadKeyList);
                 yield break;
             }
 
@@ -117,6 +121,7 @@ namespace MJGameFrameworkHelper.AssetHelper
             if (downLoadTotalSize <= 0)
             {
                 GameDef.DebugLog(tag, "指定列表 无更新");
+                FinishCallback?.Invoke(needDownLoadKeyList, failDownLoadKeyList);
                 yield break;
             }
 
@@ -147,8 +152,6 @@ namespace MJGameFrameworkHelper.AssetHelper
             }
             isDownLoading = false;
             GameDef.DebugLog(tag, "指定列表 执行完成");
-            // The callback fires only when there is something to download. The early yield break
-            // exits above skip it.
             FinishCallback?.Invoke(needDownLoadKeyList, failDownLoadKeyList);
         }
 

@@ -24,6 +24,8 @@ namespace MJGameFrameworkHelper.Tool
         private AudioSource _bgAudio;
 
         private List<AudioSource> _effectAudio = new List<AudioSource>();
+
+        private bool _effPaused;
         /// <summary>
         /// Runs once for the singleton; the listener and music source live on the same object as
         /// all effect sources.
@@ -45,11 +47,14 @@ namespace MJGameFrameworkHelper.Tool
         /// </summary>
         void Update()
         {
+            // A paused source also reports isPlaying false, so nothing is cleaned until ResumeEff.
+            if (_effPaused)
+            {
+                return;
+            }
             // Walks backwards so RemoveAt does not shift entries that have not been visited yet.
             for (int i = _effectAudio.Count - 1; i >= 0; --i)
             {
-                // A paused source also reports isPlaying false, so PauseEff followed by a frame of
-                // Update destroys paused effects and ResumeEff finds nothing left.
                 if (!_effectAudio[i].isPlaying)
                 {
                     Destroy(_effectAudio[i]);
@@ -274,6 +279,7 @@ namespace MJGameFrameworkHelper.Tool
 
         public void PauseEff()
         {
+            _effPaused = true;
             for (int i = _effectAudio.Count - 1; i >= 0; --i)
             {
                 _effectAudio[i].Pause();
@@ -282,6 +288,7 @@ namespace MJGameFrameworkHelper.Tool
 
         public void ResumeEff()
         {
+            _effPaused = false;
             for (int i = _effectAudio.Count - 1; i >= 0; --i)
             {
                 _effectAudio[i].UnPause();

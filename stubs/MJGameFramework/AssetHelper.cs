@@ -50,7 +50,7 @@ namespace MJGameFramework.AssetHelper
 
         public void LoadAssetBundleLocalSync()
         {
-            entries = new Dictionary<string, (string, byte[])>();
+            Dictionary<string, (string, byte[])> read = new Dictionary<string, (string, byte[])>();
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(Application.streamingAssetsPath, abNameFullPath)))
             {
                 foreach (ZipArchiveEntry entry in zip.Entries)
@@ -58,10 +58,11 @@ namespace MJGameFramework.AssetHelper
                     using (MemoryStream ms = new MemoryStream())
                     {
                         entry.Open().CopyTo(ms);
-                        entries[Path.GetFileNameWithoutExtension(entry.Name)] = (entry.Name, ms.ToArray());
+                        read[Path.GetFileNameWithoutExtension(entry.Name)] = (entry.Name, ms.ToArray());
                     }
                 }
             }
+            entries = read;
             loadComplete?.Invoke(abNameFullPath);
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the framework's downloader (MJGameFramework.Download): a real HTTP GET into
 // savePath + ".temp" (resumed from an old temp file that is kept), MD5 check, move into place and
-// unzip. The transfer runs on a worker task; every callback runs in the engine's frames.
+// unzip; a zip to delete after unzip is deleted once completeFunc has returned. The transfer runs on
+// a worker task; every callback runs in the engine's frames.
 using System;
 using System.Collections;
 using System.IO;
@@ -82,6 +83,9 @@ namespace MJGameFramework.Download
                 {
                     unit.progressFunc?.Invoke(unit, progress[0], progress[1]);
                     unit.completeFunc?.Invoke(unit);
+                    // The caller moves or reads the file in completeFunc, so it is deleted after.
+                    if (unit.isUnzip && unit.isDeleAfterUnzip)
+                        File.Delete(unit.savePath);
                     yield break;
                 }
                 if (!unit.autoDownloadAfterError || tries >= MaxTries)
@@ -137,11 +141,7 @@ namespace MJGameFramework.Download
                 }
                 File.Move(temp, unit.savePath, true);
                 if (unit.isUnzip)
-                {
                     ZipFile.ExtractToDirectory(unit.savePath, Path.Combine(Application.persistentDataPath, unit.unzipPath), true);
-                    if (unit.isDeleAfterUnzip)
-                        File.Delete(unit.savePath);
-                }
                 return null;
             }
             catch (Exception e)

@@ -19,9 +19,14 @@ namespace MJGameFramework.Json
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
+        /// <summary>A null key is skipped: callers leave empty slots in their key arrays.</summary>
         public JsonProperty this[string key]
         {
-            set => properties[key] = value?.value;
+            set
+            {
+                if (key != null)
+                    properties[key] = value?.value;
+            }
         }
 
         public override string ToString()

@@ -1,8 +1,9 @@
 // Stand-in for Unity's Addressables (UnityEngine.AddressableAssets,
 // UnityEngine.ResourceManagement.AsyncOperations), plain, on folders of this machine: the content is
 // a folder the host sets; a key names a file there (by its name without extension) or a folder (a
-// label: every file in it); the local cache is a folder under persistentDataPath. Every operation
-// is finished when it is returned.
+// label: every file in it); the local cache is a folder under persistentDataPath. A download
+// finishes on the next frame, when its Completed handlers are called; every other operation is
+// finished when it is returned.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,9 +27,25 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
     internal sealed class Operation
     {
+        /// <summary>The operations that finish on the next frame.</summary>
+        internal static readonly List<Operation> pending = new List<Operation>();
+
         internal AsyncOperationStatus status;
         internal object result;
         internal bool valid = true;
+        internal Func<bool> work;
+        internal Action completed;
+
+        /// <summary>Runs the work of each pending operation, which tells if it succeeded, then its handlers.</summary>
+        internal static void FinishPending()
+        {
+            foreach (Operation op in pending.ToArray())
+            {
+                pending.Remove(op);
+                op.status = op.work() ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
+                op.completed?.Invoke();
+            }
+        }
     }
 
     public struct AsyncOperationHandle : IEnumerator
@@ -45,10 +62,17 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsValid() => op != null && op.valid;
         public DownloadStatus GetDownloadStatus() => new DownloadStatus { Percent = IsDone ? 1f : 0f };
 
-        /// <summary>The operation is finished already, so the handler is called at once.</summary>
+        /// <summary>The handler is called when the operation finishes, at once when it is finished already.</summary>
         public event Action<AsyncOperationHandle> Completed
         {
-            add { value(this); }
+            add
+            {
+                AsyncOperationHandle handle = this;
+                if (IsDone)
+                    value(handle);
+                else
+                    op.completed += () => value(handle);
+            }
             remove { }
         }
 
@@ -111,16 +135,22 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<long>(Done(files != null, size));
         }
 
-        /// <summary>Copies the key's files into the cache.</summary>
+        /// <summary>Copies the key's files into the cache on the next frame; fails for a key that names nothing then.</summary>
         public static AsyncOperationHandle DownloadDependenciesAsync(string key)
         {
-            HashSet<string> files = Resolve(new[] { key });
-            foreach (string file in files ?? new HashSet<string>())
+            Operation op = new Operation();
+            op.work = () =>
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(CacheFile(file)));
-                File.Copy(file, CacheFile(file), true);
-            }
-            return new AsyncOperationHandle(Done(files != null, null));
+                HashSet<string> files = Resolve(new[] { key });
+                foreach (string file in files ?? new HashSet<string>())
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(CacheFile(file)));
+                    File.Copy(file, CacheFile(file), true);
+                }
+                return files != null;
+            };
+            Operation.pending.Add(op);
+            return new AsyncOperationHandle(op);
         }
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(string key) where T : Object

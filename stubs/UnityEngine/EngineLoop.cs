@@ -1,9 +1,11 @@
-// Stand-in for the Unity player loop: the host's one call that runs a frame (Start, Update,
-// waiting coroutines, OnGUI), and Reset, which destroys every GameObject between two runs.
+// Stand-in for the Unity player loop: the host's one call that runs a frame (pending Addressables
+// downloads, Start, Update, waiting coroutines, OnGUI), and Reset, which destroys every GameObject
+// between two runs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine
 {
@@ -22,6 +24,7 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
+            Operation.FinishPending();
             foreach (MonoBehaviour mb in Live())
                 if (started.Add(mb))
                     Send(mb, "Start");
@@ -42,6 +45,7 @@ namespace UnityEngine
             foreach (GameObject go in gameObjects.ToArray())
                 Object.Destroy(go);
             coroutines.Clear();
+            Operation.pending.Clear();
             Time.time = Time.deltaTime = Time.realtimeSinceStartup = 0;
         }
 

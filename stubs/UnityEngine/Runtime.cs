@@ -1,9 +1,11 @@
 // Stand-in for UnityEngine's runtime services: Screen and Application (host settings), Time (moved on
-// by EngineLoop), Debug, PlayerPrefs (typed values kept in memory), GUI, and the Android bridge,
-// which is reached only on Android and is plain here.
+// by EngineLoop), Debug, PlayerPrefs (typed values kept in <persistentDataPath>/PlayerPrefs.json),
+// GUI, and the Android bridge, which is reached only on Android and is plain here.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -105,24 +107,85 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private static Dictionary<string, object> values;
+        private static string loadedFrom;
 
-        public static void SetInt(string key, int value) => values[key] = value;
-        public static void SetFloat(string key, float value) => values[key] = value;
-        public static void SetString(string key, string value) => values[key] = value;
+        private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+
+        public static void SetInt(string key, int value) => Set(key, value);
+        public static void SetFloat(string key, float value) => Set(key, value);
+        public static void SetString(string key, string value) => Set(key, value);
 
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
 
-        public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+
+        public static void DeleteKey(string key)
+        {
+            Values.Remove(key);
+            Save();
+        }
+
+        public static void DeleteAll()
+        {
+            Values.Clear();
+            Save();
+        }
+
+        private static void Set(string key, object value)
+        {
+            Values[key] = value;
+            Save();
+        }
 
         /// <summary>A value stored as another type reads as the default, as in Unity.</summary>
         private static T Get<T>(string key, T defaultValue)
         {
-            return values.TryGetValue(key, out object value) && value is T typed ? typed : defaultValue;
+            return Values.TryGetValue(key, out object value) && value is T typed ? typed : defaultValue;
+        }
+
+        /// <summary>The values in the file under persistentDataPath, read again when that folder changes.</summary>
+        private static Dictionary<string, object> Values
+        {
+            get
+            {
+                if (loadedFrom == FilePath)
+                    return values;
+                loadedFrom = FilePath;
+                values = new Dictionary<string, object>();
+                if (File.Exists(loadedFrom))
+                    foreach (var entry in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(loadedFrom)))
+                        values[entry.Key] = Parse(entry.Value);
+                return values;
+            }
+        }
+
+        /// <summary>Writes each value as its type's letter, a colon and its text.</summary>
+        private static void Save()
+        {
+            Dictionary<string, string> file = new Dictionary<string, string>();
+            foreach (var entry in values)
+                file[entry.Key] = entry.Value switch
+                {
+                    int i => "i:" + i.ToString(CultureInfo.InvariantCulture),
+                    float f => "f:" + f.ToString(CultureInfo.InvariantCulture),
+                    _ => "s:" + entry.Value
+                };
+            Directory.CreateDirectory(Application.persistentDataPath);
+            File.WriteAllText(loadedFrom, JsonSerializer.Serialize(file));
+        }
+
+        private static object Parse(string text)
+        {
+            string value = text.Substring(2);
+            return text[0] switch
+            {
+                'i' => int.Parse(value, CultureInfo.InvariantCulture),
+                'f' => float.Parse(value, CultureInfo.InvariantCulture),
+                _ => value
+            };
         }
     }
 
