@@ -76,12 +76,19 @@ namespace MJGameFrameworkHelper.Tests
         {
             string path = Path.Combine(Application.streamingAssetsPath, fileName, bundleName);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.Delete(path);
-            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
-                foreach (var asset in assets)
-                    using (Stream s = zip.CreateEntry(asset.name).Open())
-                        s.Write(asset.bytes);
+            File.WriteAllBytes(path, Zip(assets));
             return path;
+        }
+
+        /// <summary>A zip archive of these files.</summary>
+        protected static byte[] Zip(params (string name, byte[] bytes)[] files)
+        {
+            MemoryStream ms = new MemoryStream();
+            using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+                foreach (var file in files)
+                    using (Stream s = zip.CreateEntry(file.name).Open())
+                        s.Write(file.bytes);
+            return ms.ToArray();
         }
 
         /// <summary>The effects that AudioHelper keeps playing.</summary>

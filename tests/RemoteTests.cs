@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Threading;
 using MJGameFramework.CSV;
@@ -30,11 +29,7 @@ namespace MJGameFrameworkHelper.Tests
         private void Publish(int version)
         {
             byte[] logo = server.Files["files/logo.txt"] = Text("logo v" + version);
-            MemoryStream ms = new MemoryStream();
-            using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            using (Stream entry = zip.CreateEntry("a.txt").Open())
-                entry.Write(Text("inside v" + version));
-            byte[] pack = server.Files["files/pack.zip"] = ms.ToArray();
+            byte[] pack = server.Files["files/pack.zip"] = Zip(("a.txt", Text("inside v" + version)));
             byte[] ui = server.Files["UIRes.csv"] = Text(
                 "ID,Name,Version,DownUrl,FileRoot,SaveRootPath,SaveFileName,Size,Md5,IsUnzip,UnzipPath,IsDeleAfterUnzip\n" +
                 "int,string,int,string,string,string,string,long,string,int,string,int\n" +

@@ -173,7 +173,7 @@ namespace UnityEngine
                     float f => "f:" + f.ToString(CultureInfo.InvariantCulture),
                     _ => "s:" + entry.Value
                 };
-            Directory.CreateDirectory(Application.persistentDataPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(loadedFrom));
             File.WriteAllText(loadedFrom, JsonSerializer.Serialize(file));
         }
 
