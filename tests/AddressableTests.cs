@@ -102,11 +102,16 @@ namespace MJGameFrameworkHelper.Tests
         {
             AudioHelper audio = AudioHelper.GetInstance();
             AudioSource music = audio.gameObject.GetComponent<AudioSource>();
+            audio.StartCoroutine(audio.PlayBgmFromAddressable("theme", false));
+            audio.StartCoroutine(audio.PlayEffectFromAddressable("hit", false));
+            Assert.True(music.isPlaying);
+            Assert.True(Assert.Single(Effects(audio)).isPlaying);
             audio.StartCoroutine(audio.PlayBgmFromAddressable("theme"));
             audio.StartCoroutine(audio.PlayEffectFromAddressable("hit"));
             Assert.True(music.isPlaying);
             Assert.Equal("theme", music.clip.name);
-            Assert.Equal("hit", Assert.Single(Effects(audio)).clip.name);
+            Assert.Equal("hit", Effects(audio)[1].clip.name);
+            Assert.All(Effects(audio), effect => Assert.True(effect.isPlaying));
 
             File.Delete(Path.Combine(content, "theme.wav"));
             File.Delete(Path.Combine(content, "hit.wav"));
@@ -114,13 +119,14 @@ namespace MJGameFrameworkHelper.Tests
             audio.StartCoroutine(audio.PlayBgmFromAddressable("theme"));
             audio.StartCoroutine(audio.PlayEffectFromAddressable("hit"));
             Assert.True(music.isPlaying);
-            Assert.Equal(2, Effects(audio).Count);
+            Assert.Equal(3, Effects(audio).Count);
+            Assert.True(Effects(audio)[2].isPlaying);
 
             audio.StopBgm();
             audio.StartCoroutine(audio.PlayBgmFromAddressable("nothing"));
             audio.StartCoroutine(audio.PlayEffectFromAddressable("nothing"));
             Assert.False(music.isPlaying);
-            Assert.Equal(2, Effects(audio).Count);
+            Assert.Equal(3, Effects(audio).Count);
         }
     }
 }

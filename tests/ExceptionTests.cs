@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MJGameFrameworkHelper.SDK;
 using UnityEngine;
 using Xunit;
@@ -43,6 +44,19 @@ namespace MJGameFrameworkHelper.Tests
             ExceptionManager next = ExceptionManager.GetInstance();
             Assert.Empty(Directory.GetFiles(folder));
             Assert.Equal(Path.Combine(folder, "test_win#22"), next.GetLastestFilePath());
+        }
+
+        [Fact]
+        public void AnErrorFromAnotherThreadIsWrittenAndReported()
+        {
+            ExceptionManager.GetInstance();
+            EngineLoop.RunFrame(0.5f);
+            EngineLoop.RunFrame(0.5f);
+            Thread worker = new Thread(() => Debug.LogError("worker boom"));
+            worker.Start();
+            worker.Join();
+            Assert.Contains("worker boom", File.ReadAllText(Path.Combine(Application.persistentDataPath, "Exception", "test_win#2")));
+            Assert.Contains("\"launcherTime\":1,", Logs.Last(l => l.Contains("SdkTool4MJ : {")));
         }
 
         [Fact]

@@ -147,11 +147,17 @@ namespace MJGameFrameworkHelper.CSV
         {
             AsyncOperationHandle<TextAsset> loadHandle = Addressables.LoadAssetAsync<TextAsset>(fileName);
             TextAsset csvDataAsset = await loadHandle.Task;
-            CSVTable mCSVTable = CSVTable.CreateTable(fileName, csvDataAsset.text);
-
-            // Release comes after CreateTable because the TextAsset text must still be loaded when
-            // it is read.
-            Addressables.ReleaseInstance(loadHandle);
+            CSVTable mCSVTable;
+            try
+            {
+                mCSVTable = CSVTable.CreateTable(fileName, csvDataAsset.text);
+            }
+            finally
+            {
+                // Release comes after CreateTable because the TextAsset text must still be loaded
+                // when it is read, and it runs when the load found nothing too.
+                Addressables.ReleaseInstance(loadHandle);
+            }
             return mCSVTable;
         }
     }

@@ -231,7 +231,10 @@ namespace MJGameFrameworkHelper.Download
                 // which LoadCSV then looks up as "a.csv".
                 string csvName = file.Name.Split('.')[0];
                 CSVTable table = LoadCSV(csvName, dir_path);
-                ResCsvTable[csvName] = table;
+                if (table != null)
+                {
+                    ResCsvTable[csvName] = table;
+                }
             }
         }
         public void ReadLocalResConfig(string dirName = DIR_LOCAL_RES_CONFIG)
@@ -261,7 +264,10 @@ namespace MJGameFrameworkHelper.Download
                 }
                 string csvName = file.Name.Split('.')[0];
                 CSVTable table = LoadCSV(csvName, dir_path);
-                ResCsvTable[csvName] = table;
+                if (table != null)
+                {
+                    ResCsvTable[csvName] = table;
+                }
             }
         }
 
@@ -334,12 +340,13 @@ namespace MJGameFrameworkHelper.Download
             GameDef.DebugLog(TAG, "GroupConfig 下载完成");
             string name = downloadUnit.name;
             // The new file replaces the backup only when RemoteVersion is strictly higher. An
-            // equal or lower version is left in RemoteTempDir and the backup stays.
+            // equal or lower version, or a file that cannot be read, is left in RemoteTempDir and
+            // the backup stays.
             if (ResCsvTable.ContainsKey(name))
             {
                 CSVTable newTable = LoadCSV(GroupConfigName, Path.Combine(rootPath, RemoteTempDir));
                 int newVersion = 0;
-                newTable["RemoteVersion"].GetValue("Value").IntTryParse(ref newVersion);
+                newTable?["RemoteVersion"].GetValue("Value").IntTryParse(ref newVersion);
                 int oldVersion = 0;
                 ResCsvTable[name]["RemoteVersion"].GetValue("Value").IntTryParse(ref oldVersion);
                 GameDef.DebugLog(TAG, $"GroupConfig版本 newVersion:{newVersion} oldVersion:{oldVersion}");
@@ -421,7 +428,7 @@ namespace MJGameFrameworkHelper.Download
             {
                 CSVTable newTable = LoadCSV(TotalConfigName, Path.Combine(rootPath, RemoteTempDir));
                 int newVersion = 0;
-                newTable["Version"].GetValue("Version").IntTryParse(ref newVersion);
+                newTable?["Version"].GetValue("Version").IntTryParse(ref newVersion);
                 int oldVersion = 0;
                 ResCsvTable[name]["Version"].GetValue("Version").IntTryParse(ref oldVersion);
                 if (newVersion > oldVersion)
@@ -596,9 +603,11 @@ namespace MJGameFrameworkHelper.Download
             {
                 File.Move(temp_savePath, backup_savePath);
                 CSVTable table = LoadCSV(fileName, backupPath);
-                // LoadCSV returns null on parse failure, and that null is stored here. Later index
-                // lookups on this table would then throw.
-                ResCsvTable[fileName] = table;
+                // LoadCSV returns null on parse failure; the table already loaded is then kept.
+                if (table != null)
+                {
+                    ResCsvTable[fileName] = table;
+                }
             }
         }
 

@@ -36,7 +36,7 @@ namespace MJGameFrameworkHelper.HotUpdate
                     if (copyStr.Length != 2)
                     {
                         Debug.LogError("CheckDllVersion Split " + name);
-                        break;
+                        continue;
                     }
                   
                     if(copyStr[0] != keyValuePair.Key)
@@ -45,9 +45,9 @@ namespace MJGameFrameworkHelper.HotUpdate
                     if (!Extensions.IntTryParse(copyStr[1], out nVersion))
                     {
                         Debug.LogError("CheckDllVersion IntTryParse " + name);
-                        break;
+                        continue;
                     }
-                    if (keyValuePair.Value.Version <= nVersion)
+                    if (keyValuePair.Value.Version < nVersion)
                     {
                         keyValuePair.Value.DllName = name;
                         keyValuePair.Value.LoadType = 2;

@@ -96,13 +96,13 @@ namespace MJGameFrameworkHelper.MMKV
 
         public static void SetDouble(string key, double value)
         {
-            PlayerPrefs.SetString(key, value.ToString());
+            PlayerPrefs.SetString(key, value.ToString("R"));
         }
 
 
         public static double GetDouble(string key, double defValue)
         {
-            return double.Parse(PlayerPrefs.GetString(key, defValue.ToString()));
+            return double.Parse(PlayerPrefs.GetString(key, defValue.ToString("R")));
         }
 
         public static void SetString(string key, string value)

@@ -22,6 +22,9 @@ namespace MJGameFrameworkHelper.SDK
         private string _exceptionRootPath;
         private string _exceptionCountPath;
         private int _exceptionCount = 0;
+        // Time.time may only be read on the main thread, and errors also arrive from other threads.
+        private float _launcherTime;
+        private static readonly object _messageLock = new object();
 
         protected override void Init()
         {
@@ -38,7 +41,12 @@ namespace MJGameFrameworkHelper.SDK
             }
 
             Application.logMessageReceivedThreaded += (condition, stackTrace, type) =>
-            { AddExceptionMessage(condition, stackTrace, type, false); };
+            { lock (_messageLock) { AddExceptionMessage(condition, stackTrace, type, false); } };
+        }
+
+        void Update()
+        {
+            _launcherTime = Time.time;
         }
 
         public string GetLastestFilePath()
@@ -88,7 +96,7 @@ namespace MJGameFrameworkHelper.SDK
                 string[] propertyKeys = new string[infoCount + 1];
                 object[] propertyValues = new object[infoCount + 1];
                 propertyKeys[0] = "launcherTime";
-                propertyValues[0] = Time.time;
+                propertyValues[0] = _launcherTime;
                 for (int i = 0; i < infoCount; i++)
                 {
                     int useLength = Math.Min(warningLength, contentStr.Length - i * warningLength);

@@ -25,6 +25,10 @@ namespace MJGameFrameworkHelper.Tool
 
         private List<AudioSource> _effectAudio = new List<AudioSource>();
 
+        // Addressable clips that the cache does not hold keep their handles while a source uses them.
+        private Dictionary<AudioSource, AsyncOperationHandle<AudioClip>> _effectHandles = new Dictionary<AudioSource, AsyncOperationHandle<AudioClip>>();
+        private AsyncOperationHandle<AudioClip> _bgmHandle;
+
         private bool _effPaused;
         /// <summary>
         /// Runs once for the singleton; the listener and music source live on the same object as
@@ -57,6 +61,7 @@ namespace MJGameFrameworkHelper.Tool
             {
                 if (!_effectAudio[i].isPlaying)
                 {
+                    ReleaseEffectHandle(_effectAudio[i]);
                     Destroy(_effectAudio[i]);
                     _effectAudio.RemoveAt(i);
                 }
@@ -90,9 +95,8 @@ namespace MJGameFrameworkHelper.Tool
                 {
                     ac = AssetManager.GetInstance().LoadObject<AudioClip>(fileName, bundleName, acName, false, suffix, false);
                 }
-                // A null result from the load is still cached when ifCache is set, so later calls
-                // get the same null clip without reloading.
-                if (ifCache)
+                // A null result from the load is not cached, so a later call loads it again.
+                if (ifCache && ac != null)
                 {
                     // Add throws on a duplicate key; the ContainsKey check above keeps this path
                     // from adding one twice.
@@ -140,9 +144,10 @@ namespace MJGameFrameworkHelper.Tool
                 // Yielding a clip only delays the coroutine by one frame; the load itself already
                 // finished synchronously on the line above.
                 yield return acTmp;
-                if (ifCache)
+                // Another call may have cached the clip during that frame; a null clip is not cached.
+                if (ifCache && acTmp != null)
                 {
-                    _audioCache.Add(fileName + bundleName + acName, acTmp);
+                    _audioCache[fileName + bundleName + acName] = acTmp;
                 }
             }
             // Replacing the clip restarts music from the start even when the same clip is already
@@ -171,6 +176,7 @@ namespace MJGameFrameworkHelper.Tool
                 yield break;
             }
             AudioClip ac;
+            AsyncOperationHandle<AudioClip> opHandle = default;
             // Addressable clips are keyed by address alone, a different key shape from the
             // concatenated keys used by PlayEffect and PlayBgm.
             if (_audioCache.ContainsKey(fileName))
@@ -179,20 +185,18 @@ namespace MJGameFrameworkHelper.Tool
             }
             else
             {
-                AsyncOperationHandle<AudioClip> opHandle;
                 opHandle = Addressables.LoadAssetAsync<AudioClip>(fileName);
                 yield return opHandle;
 
                 if (opHandle.Status == AsyncOperationStatus.Succeeded)
                 {
                     ac = opHandle.Result;
+                    // The cache keeps the handle, so the clip stays loaded. When a load that
+                    // started at the same time has cached it already, this clip is not cached.
                     if (ifCache)
                     {
-                        _audioCache.Add(fileName, ac);
+                        ifCache = _audioCache.TryAdd(fileName, ac);
                     }
-                    // The handle is released right after the clip is taken, so a cached clip's
-                    // asset may be unloaded while the cache still holds it.
-                    Addressables.ReleaseInstance(opHandle);
                 }
                 else
                 {
@@ -209,6 +213,11 @@ namespace MJGameFrameworkHelper.Tool
             tmp.loop = ifLoop;
             tmp.Play();
             _effectAudio.Add(tmp);
+            // An uncached clip's handle is released once this effect is cleaned or stopped.
+            if (!ifCache && opHandle.IsValid())
+            {
+                _effectHandles.Add(tmp, opHandle);
+            }
             yield break;
         }
         /// <summary>
@@ -230,13 +239,13 @@ namespace MJGameFrameworkHelper.Tool
                 yield break;
             }
             AudioClip ac;
+            AsyncOperationHandle<AudioClip> opHandle = default;
             if (_audioCache.ContainsKey(fileName))
             {
                 ac = _audioCache[fileName];
             }
             else
             {
-                AsyncOperationHandle<AudioClip> opHandle;
                 opHandle = Addressables.LoadAssetAsync<AudioClip>(fileName);
                 yield return opHandle;
                 if (opHandle.Status == AsyncOperationStatus.Succeeded)
@@ -244,9 +253,8 @@ namespace MJGameFrameworkHelper.Tool
                     ac = opHandle.Result;
                     if (ifCache)
                     {
-                        _audioCache.Add(fileName, ac);
+                        ifCache = _audioCache.TryAdd(fileName, ac);
                     }
-                    Addressables.ReleaseInstance(opHandle);
                 }
                 else
                 {
@@ -255,6 +263,13 @@ namespace MJGameFrameworkHelper.Tool
                 }
 
             }
+            // The music keeps an uncached clip's handle until other music from Addressables
+            // replaces it.
+            if (_bgmHandle.IsValid())
+            {
+                Addressables.ReleaseInstance(_bgmHandle);
+            }
+            _bgmHandle = ifCache ? default : opHandle;
             _bgAudio.clip = ac;
             _bgAudio.loop = ifLoop;
             _bgAudio.Play();
@@ -307,7 +322,17 @@ namespace MJGameFrameworkHelper.Tool
             {
                 _effectAudio.Remove(tmp);
             }
+            ReleaseEffectHandle(tmp);
             Destroy(tmp);
+        }
+
+        private void ReleaseEffectHandle(AudioSource tmp)
+        {
+            AsyncOperationHandle<AudioClip> handle;
+            if (_effectHandles.Remove(tmp, out handle))
+            {
+                Addressables.ReleaseInstance(handle);
+            }
         }
 
         public void PauseAll()

@@ -3,7 +3,7 @@
 // a folder the host sets; a key names a file there (by its name without extension) or a folder (a
 // label: every file in it); the local cache is a folder under persistentDataPath. A download
 // finishes on the next frame, when its Completed handlers are called; every other operation is
-// finished when it is returned.
+// finished when it is returned. Each load makes its own asset, which releasing its handle unloads.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -160,14 +160,16 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<T>(Done(asset != null, asset));
         }
 
+        /// <summary>Ends the handle; the asset that a load made is unloaded with it.</summary>
         public static void Release(AsyncOperationHandle handle)
         {
             handle.op.valid = false;
+            Object.Destroy(handle.op.result as Object);
         }
 
         public static void ReleaseInstance(AsyncOperationHandle handle)
         {
-            handle.op.valid = false;
+            Release(handle);
         }
 
         private static Operation Done(bool succeeded, object result)

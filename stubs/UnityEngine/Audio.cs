@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's audio (AudioSource, AudioListener): nothing is heard; a source plays
-// for its clip's length in Time.time, or for ever when it loops.
+// for its clip's length in Time.time, or for ever when it loops, and is silent once its clip is unloaded.
 namespace UnityEngine
 {
     public class AudioListener : Behaviour
@@ -18,8 +18,8 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
 
-        /// <summary>False while paused, and once a clip that does not loop has played its length.</summary>
-        public bool isPlaying => playing && !paused && (loop || Time.time - startTime < clip.length);
+        /// <summary>False while paused, once the clip is unloaded, and once a clip that does not loop has played its length.</summary>
+        public bool isPlaying => playing && !paused && !clip.destroyed && (loop || Time.time - startTime < clip.length);
 
         public void Play()
         {

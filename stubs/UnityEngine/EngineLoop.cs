@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine
@@ -16,10 +17,13 @@ namespace UnityEngine
         private static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static int frame;
+        /// <summary>The thread that runs the frames: the last to call RunFrame or Reset, or the first to use the engine.</summary>
+        internal static Thread mainThread = Thread.CurrentThread;
 
         /// <summary>Moves time on by deltaTime and runs one frame.</summary>
         public static void RunFrame(float deltaTime)
         {
+            mainThread = Thread.CurrentThread;
             frame++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
@@ -42,6 +46,7 @@ namespace UnityEngine
         /// <summary>Destroys every GameObject, drops the coroutines and sets time back to 0.</summary>
         public static void Reset()
         {
+            mainThread = Thread.CurrentThread;
             foreach (GameObject go in gameObjects.ToArray())
                 Object.Destroy(go);
             coroutines.Clear();

@@ -1,11 +1,12 @@
 // Stand-in for UnityEngine's runtime services: Screen and Application (host settings), Time (moved on
-// by EngineLoop), Debug, PlayerPrefs (typed values kept in <persistentDataPath>/PlayerPrefs.json),
+// by EngineLoop; Time.time is read on the thread that runs the frames only), Debug, PlayerPrefs (typed values kept in <persistentDataPath>/PlayerPrefs.json),
 // GUI, and the Android bridge, which is reached only on Android and is plain here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -35,7 +36,19 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
+        private static float _time;
+
+        /// <summary>As in Unity, only the main thread (the one that runs the frames) may read it.</summary>
+        public static float time
+        {
+            get
+            {
+                if (Thread.CurrentThread != EngineLoop.mainThread)
+                    throw new InvalidOperationException("Time.time can only be read on the main thread.");
+                return _time;
+            }
+            internal set { _time = value; }
+        }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
     }
