@@ -106,10 +106,10 @@ namespace MJGameFrameworkHelper.Core
         {
             this.IsFullScreen = false;
             this.DeviceScreen = ScreenType.Normal;
-            float sreenradio = Screen.height * 1.0f / Screen.width;
+            float screenradio = Screen.height * 1.0f / Screen.width;
             // A height/width ratio of 1.9 or more counts as a full screen, for example 2436/1125 ≈
             // 2.17. The method returns early, so PAD is never checked.
-            if (sreenradio >= 1.9f)
+            if (screenradio >= 1.9f)
             {
                 this.IsFullScreen = true;
                 this.DeviceScreen = ScreenType.FullScreen;

@@ -1077,7 +1077,7 @@ namespace MJGameFrameworkHelper.Download
             // The Use_ path is made by text replacement on the save path. Any earlier "Update_" in
             // rootPath or in the file name would also be rewritten.
             string dirUsePath = path.Replace(DIR_UPDATE_PREFIX, DIR_USE_PREFIX);
-            string tmpStr = new FileInfo(downloadUnit.savePath).Name;
+            string fileName = new FileInfo(downloadUnit.savePath).Name;
             if (assetCallbackDic.ContainsKey(name))
             {
                 if (assetCallbackDic[name].force)
@@ -1090,7 +1090,7 @@ namespace MJGameFrameworkHelper.Download
                         }
                         File.Move(path, dirUsePath);
                         MonoSingleton<UserFileData>.GetInstance().SetStringForKeyExtra(configResKey, VALUE_RES_VERSION_USE + downloadUnit.version);
-                        AssetUrlDic[tmpStr] = dirUsePath;
+                        AssetUrlDic[fileName] = dirUsePath;
                     }
 
                 }
@@ -1110,7 +1110,7 @@ namespace MJGameFrameworkHelper.Download
                         {
                             File.Move(path, dirUsePath);
                             MonoSingleton<UserFileData>.GetInstance().SetStringForKeyExtra(configResKey, VALUE_RES_VERSION_USE + downloadUnit.version);
-                            AssetUrlDic[tmpStr] = dirUsePath;
+                            AssetUrlDic[fileName] = dirUsePath;
                         }
                     }
                 }

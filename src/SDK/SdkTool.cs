@@ -30,9 +30,9 @@ namespace MJGameFrameworkHelper.SDK
         {
             base.Init();
             const string exceptionPath = "Exception";
-            var t = SdkTool4MJ.GetInstance().GetInternalPath();
-            _exceptionRootPath = Path.Combine(t, exceptionPath);
-            _exceptionCountPath = t + "/" + "exceptionCount.dat";
+            var internalPath = SdkTool4MJ.GetInstance().GetInternalPath();
+            _exceptionRootPath = Path.Combine(internalPath, exceptionPath);
+            _exceptionCountPath = internalPath + "/" + "exceptionCount.dat";
             _exceptionCount = GetDataNum();
             MJGameFramework.Core.Extensions.DelectDir(_exceptionRootPath);
             if (!Directory.Exists(_exceptionRootPath))
@@ -205,7 +205,7 @@ namespace MJGameFrameworkHelper.SDK
     {
         private UnityEngine.AndroidJavaClass unityAndroidToolExtra = null;
 
-        UnityEngine.AndroidJavaClass getuUnityAndroidToolExtraJavaClass()
+        UnityEngine.AndroidJavaClass getUnityAndroidToolExtraJavaClass()
         {
             if (Application.platform == RuntimePlatform.Android)
             {

@@ -76,7 +76,7 @@ namespace MJGameFrameworkHelper.Tool {
             }
         }
         public override void OnPointerDown (PointerEventData eventData) {
-            _btTpye = EventTriggerType.OnDown;
+            _btType = EventTriggerType.OnDown;
             BtTouchBeganAnim();
             if (onDown != null) { onDown (gameObject); }
         }
@@ -86,12 +86,12 @@ namespace MJGameFrameworkHelper.Tool {
         public override void OnPointerExit (PointerEventData eventData) {
             // After a release, OnPointerUp has already started the restore, so exiting does not
             // start a second one.
-            if (_btTpye != EventTriggerType.OnUp)
+            if (_btType != EventTriggerType.OnUp)
             { 
                 BtTouchCancelAnim();
             }
             // Update uses this state to snap the scale back 0.5 s after the pointer leaves.
-            _btTpye = EventTriggerType.OnExit;
+            _btType = EventTriggerType.OnExit;
             if (onExit != null) { onExit (gameObject); }
         }
         public override void OnCancel (BaseEventData eventData) {
@@ -100,7 +100,7 @@ namespace MJGameFrameworkHelper.Tool {
         }
         public override void OnPointerUp (PointerEventData eventData) {
             if (onUp != null) { onUp(gameObject); }
-            _btTpye = EventTriggerType.OnUp;
+            _btType = EventTriggerType.OnUp;
             if (ifHaveBtAnim == 1)
             {
                 BtTouchCancelAnim();
@@ -160,7 +160,7 @@ namespace MJGameFrameworkHelper.Tool {
         }
         private void Update()
         {
-            if (_btTpye == EventTriggerType.OnExit)
+            if (_btType == EventTriggerType.OnExit)
             {
                 if (ifHaveBtAnim != 0)
                 {
@@ -169,13 +169,13 @@ namespace MJGameFrameworkHelper.Tool {
                     {
                         _resetTime = 0;
                         // Leaving OnExit keeps the reset from repeating on later frames.
-                        _btTpye = EventTriggerType.OnNormal;
+                        _btType = EventTriggerType.OnNormal;
                         ResetBtScale();
                     }
                 }
             }
         }
-        EventTriggerType _btTpye;
+        EventTriggerType _btType;
         float _resetTime = 0;
         #endregion
 
