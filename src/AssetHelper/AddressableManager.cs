@@ -191,8 +191,6 @@ namespace MJGameFrameworkHelper.AssetHelper
             // Results arrive asynchronously, after this method returns. callBack is the only way
             // to observe them.
             Dictionary<string, long> tmpNeed = new Dictionary<string, long>();
-
-            long tmpDownLoadTotalSize = 0;
             for (int i = 0; i < keys.Count; i++)
             {
                 string key = keys[i];
@@ -202,7 +200,6 @@ namespace MJGameFrameworkHelper.AssetHelper
                     GameDef.DebugLog(tag,  string.Format("CheckAssets {0} {1} {2}", result.Status, key, result.Result));
                     if ( result.Status == AsyncOperationStatus.Succeeded)
                     {
-                        tmpDownLoadTotalSize = result.Result;
                         // Dictionary.Add throws if keys contains a duplicate.
                         tmpNeed.Add(key, result.Result);
                         callBack?.Invoke(key, result.Result);

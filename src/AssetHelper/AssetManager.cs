@@ -44,7 +44,7 @@ namespace MJGameFrameworkHelper.AssetHelper
         {
             // Calling GetInstance here makes sure the ABInfo singleton is created before any asset
             // is loaded.
-            MJGameFramework.Core.MonoSingleton < MJGameFramework.AssetHelper.ABInfo>.GetInstance();
+            MonoSingleton<ABInfo>.GetInstance();
         }
 
         /// <summary>

@@ -46,8 +46,7 @@ namespace MJGameFrameworkHelper.CSV
                 {
                     // The full path is passed as the table's identifying name, so two loads of one
                     // file get the same name.
-                    CSVTable table = CSVTable.CreateTable(cPath, content);
-                    return table;
+                    return CSVTable.CreateTable(cPath, content);
                 }
                 catch (System.Exception ex)
                 {
@@ -82,8 +81,7 @@ namespace MJGameFrameworkHelper.CSV
                 string content = System.Text.Encoding.UTF8.GetString(data);
                 try
                 {
-                    CSVTable table = CSVTable.CreateTable(fullPath, content);
-                    return table;
+                    return CSVTable.CreateTable(fullPath, content);
                 }
                 catch (System.Exception)
                 {
@@ -126,8 +124,7 @@ namespace MJGameFrameworkHelper.CSV
             // Resources path is fileName/tableName with no extension. If nothing is found,
             // csvDataAsset is null and the next line throws.
             TextAsset csvDataAsset = Resources.Load<TextAsset>(fileName + "/" + tableName);
-            CSVTable mCSVTable = CSVTable.CreateTable(fileName + "/" + tableName, csvDataAsset.text);
-            return mCSVTable;
+            return CSVTable.CreateTable(fileName + "/" + tableName, csvDataAsset.text);
         }
 
         public CSVTable LoadFromAssetBundle(string fileName, string bundleName, string objectName, bool ifCache = false)
@@ -135,8 +132,7 @@ namespace MJGameFrameworkHelper.CSV
             // ".csv" is passed as the suffix and ifUseBundleName as false. These only matter on
             // the AssetDatabase path of LoadObject.
             TextAsset csvDataAsset = AssetManager.GetInstance().LoadObject<TextAsset>(fileName, bundleName, objectName, ifCache, suffixCSV, false);
-            CSVTable mCSVTable = CSVTable.CreateTable(fileName + "/" + bundleName + "/" + objectName, csvDataAsset.text);
-            return mCSVTable;
+            return CSVTable.CreateTable(fileName + "/" + bundleName + "/" + objectName, csvDataAsset.text);
         }
 
         /// <summary>

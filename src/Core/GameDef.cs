@@ -82,7 +82,8 @@ namespace MJGameFrameworkHelper.Core
             // Using the example above, 1370.25 / 1125 ≈ 1.218. A value above 1 means the screen is
             // wider than the design.
             ScreenScale = this.VisibleWidth / this.ResolutionWidth;
-            CheckScreenType(); Vector2 screenSize = new Vector2(Screen.width, Screen.height);
+            CheckScreenType();
+            Vector2 screenSize = new Vector2(Screen.width, Screen.height);
             Vector2 v2 = new Vector2(ResolutionWidth, ResolutionHeight);
 
             // A weight of 1 makes the lerp return hlog2 exactly. The canvas therefore matches the

@@ -32,7 +32,7 @@ namespace MJGameFrameworkHelper.HotUpdate
                     if (infoItem.Key == "int" || infoItem.Key == "Version")
                         continue;
                     string name = infoItem.Value.GetValue("Name");
-                    var copyStr = name.Split(new string[1] { "_" }, StringSplitOptions.RemoveEmptyEntries);
+                    var copyStr = name.Split(new string[] { "_" }, StringSplitOptions.RemoveEmptyEntries);
                     if (copyStr.Length != 2)
                     {
                         Debug.LogError("CheckDllVersion Split " + name);

@@ -86,7 +86,6 @@ namespace MJGameFrameworkHelper.SDK
             {
                 _exceptionCount++;
                 SetDataNum(_exceptionCount);
-                contentStr = "release \n";
                 contentStr = DateTime.Now.ToString() + "\n" + SdkTool4MJ.GetInstance().GetEmailBody() + "\n\n" +
                              $"{condition}\n{stackTrace}";
                 int warningLength = 1000;

@@ -70,7 +70,7 @@ namespace MJGameFrameworkHelper.Tool {
                 // The click sound plays only when an onClick handler is set, and it plays before
                 // the handler runs.
                 if (ifPlayClickClip == true) {
-                    MonoSingleton<AudioHelper> .GetInstance().NormalBtClickClip();
+                    MonoSingleton<AudioHelper>.GetInstance().NormalBtClickClip();
                 }
                 onClick (gameObject);
             }
