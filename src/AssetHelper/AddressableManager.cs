@@ -24,6 +24,10 @@ namespace MJGameFrameworkHelper.AssetHelper
 
         private List<string> needDownLoadKeyList = new List<string>();
         private List<string> failDownLoadKeyList = new List<string>();
+        /// <summary>
+        /// Index alignment: downLoadSizeList[i] holds the size for needDownLoadKeyList[i]. Progress
+        /// reporting depends on both lists having the same order.
+        /// </summary>
         private List<long> downLoadSizeList = new List<long>();
         /// <summary>
         /// This value is only read as the loop start and is never advanced here, so downloads begin
@@ -43,10 +47,6 @@ namespace MJGameFrameworkHelper.AssetHelper
 
         //更新catalog 用于预加载 进行安装
         private bool ifUpdateCatalog = false;
-        /// <summary>
-        /// Index alignment: downLoadSizeList[i] holds the size for needDownLoadKeyList[i]. Progress
-        /// reporting depends on both lists having the same order.
-        /// </summary>
         private bool ifResetDownLoadKeyList = false;
 
         public Action<bool> InitCallback;

@@ -109,7 +109,7 @@ namespace MJGameFrameworkHelper.Core
             this.DeviceScreen = ScreenType.Normal;
             float screenradio = Screen.height * 1.0f / Screen.width;
             // A height/width ratio of 1.9 or more counts as a full screen, for example 2436/1125 ≈
-            // 2.17. The method returns early, so PAD is never checked.
+            // 2.17. The method then returns early, so a full screen is never also PAD.
             if (screenradio >= 1.9f)
             {
                 this.IsFullScreen = true;

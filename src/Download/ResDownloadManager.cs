@@ -316,7 +316,7 @@ namespace MJGameFrameworkHelper.Download
             {
                 name = GroupConfigName,
                 downUrl = this.GroupConfigUrl,
-                savePath = Path.Combine(rootPath, RemoteTempDir, "GroupConfig.csv"),
+                savePath = Path.Combine(rootPath, RemoteTempDir, GroupConfigName + EXCSV),
                 clearTempFile = true,
                 isS3md5 = true,
                 errorFunc = DownLoadGroupConfigErrorCallback,
@@ -401,7 +401,7 @@ namespace MJGameFrameworkHelper.Download
             {
                 name = TotalConfigName,
                 downUrl = url,
-                savePath = Path.Combine(rootPath, RemoteTempDir, "TotalConfig.csv"),
+                savePath = Path.Combine(rootPath, RemoteTempDir, TotalConfigName + EXCSV),
                 clearTempFile = true,
                 md5 = md5,
                 errorFunc = DownLoadTotalConfigErrorCallback,
